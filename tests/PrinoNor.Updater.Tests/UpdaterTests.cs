@@ -23,13 +23,15 @@ namespace PrinoNor.Updater.Tests
 
         readonly string work = Path.Combine(Path.GetTempPath(), "updater-test-" + Guid.NewGuid().ToString("N"));
         readonly string folder, packages;
-        readonly int port = FreePort();
+        readonly string url;
         readonly HttpListener server;
 
         public UpdaterTests()
         {
             folder = Directory.CreateDirectory(Path.Combine(work, "client")).FullName;
             packages = Directory.CreateDirectory(Path.Combine(work, "packages")).FullName;
+            int port = FreePort();
+            url = "http://127.0.0.1:" + port;
             server = UpdateServer.Start(port, packages);
         }
 
@@ -110,7 +112,7 @@ namespace PrinoNor.Updater.Tests
         {
             AddPackage("release", "1.0", "app.txt", "new");
             AddPackage("release", "1.0", Path.Combine("fr-FR", "strings.txt"), "fr");
-            LayOut(folder, "http://127.0.0.1:" + port);
+            LayOut(folder, url);
             File.WriteAllText(Path.Combine(folder, "app.txt"), "old");
             File.WriteAllText(Path.Combine(folder, "user.txt"), "kept");
             Directory.CreateDirectory(Path.Combine(folder, "fr-FR"));
@@ -121,7 +123,7 @@ namespace PrinoNor.Updater.Tests
                 File.WriteAllText(Path.Combine(folder, file), "");
             }
 
-            string output = RunUpdater(folder, "http://127.0.0.1:" + port + "/");
+            string output = RunUpdater(folder, url + "/");
 
             Assert.Equal("new", File.ReadAllText(Path.Combine(folder, "app.txt")));
             Assert.Equal("fr", File.ReadAllText(Path.Combine(folder, "fr-FR", "strings.txt")));
@@ -141,13 +143,13 @@ namespace PrinoNor.Updater.Tests
         {
             AddPackage("release", "1.0", "app.txt", "release");
             AddPackage("stage", "2.0", "app.txt", "stage");
-            string byArgument = LayOut(Path.Combine(work, "by-argument"), "http://127.0.0.1:" + port);
-            string byConfig = LayOut(Path.Combine(work, "by-config"), "http://127.0.0.1:" + port);
+            string byArgument = LayOut(Path.Combine(work, "by-argument"), url);
+            string byConfig = LayOut(Path.Combine(work, "by-config"), url);
             File.WriteAllText(Path.Combine(byConfig, ClientProcess + ".exe.config"),
                 "<configuration><appSettings><add key=\"StageEnabled\" value=\"true\" /></appSettings></configuration>");
 
-            RunUpdater(byArgument, "http://127.0.0.1:" + port, "true");
-            RunUpdater(byConfig, "http://127.0.0.1:" + port, "false");
+            RunUpdater(byArgument, url, "true");
+            RunUpdater(byConfig, url, "false");
 
             Assert.Equal("stage", File.ReadAllText(Path.Combine(byArgument, "app.txt")));
             Assert.Equal("stage", File.ReadAllText(Path.Combine(byConfig, "app.txt")));
@@ -157,11 +159,11 @@ namespace PrinoNor.Updater.Tests
         public void ClosesRunningClientProcessesBeforeUpdating()
         {
             AddPackage("release", "1.0", "app.txt", "new");
-            LayOut(folder, "http://127.0.0.1:" + port);
+            LayOut(folder, url);
             Process[] running = new[] { ClientProcess, BrowserProcess, ControlCenterProcess }.Select(name => Process.Start(NamedCopy(name), "300")).ToArray();
             try
             {
-                RunUpdater(folder, "http://127.0.0.1:" + port);
+                RunUpdater(folder, url);
 
                 Assert.All(running, process => Assert.True(process.WaitForExit(5000), process.StartInfo.FileName));
                 string log = Log(folder);
@@ -182,14 +184,14 @@ namespace PrinoNor.Updater.Tests
         public void GivesUpAndRestartsClientWhenItCannotBeClosed()
         {
             AddPackage("release", "1.0", "app.txt", "new");
-            LayOut(folder, "http://127.0.0.1:" + port);
+            LayOut(folder, url);
             // A client process that has ended but is not reaped by its parent stays listed, and no kill ends it.
             using var parent = Process.Start("sh", new[] { "-c", "\"$0\" 0 & exec sleep 120", NamedCopy(ClientProcess) });
             try
             {
                 Thread.Sleep(500);
 
-                RunUpdater(folder, "http://127.0.0.1:" + port);
+                RunUpdater(folder, url);
 
                 Assert.Equal(5, Directory.GetFiles(folder, "failedUpdateFile*").Length);
                 Assert.False(File.Exists(Path.Combine(folder, "app.txt")));
@@ -210,7 +212,7 @@ namespace PrinoNor.Updater.Tests
             LayOut(folder, "http://127.0.0.1:" + FreePort());
             File.WriteAllText(Path.Combine(folder, "user.txt"), "kept");
 
-            string output = RunUpdater(folder, "http://127.0.0.1:" + port);
+            string output = RunUpdater(folder, url);
 
             string log = Log(folder);
             Assert.Contains("Server error:", log);
