@@ -129,7 +129,7 @@ namespace PrinoNor.Updater
                     Log("Has Running Process :" + hasProcesses);
                     Thread.Sleep(3000);
 
-                    if (counter > 5)
+                    if (counter > 5 && hasProcesses)
                     {
                         for (int i = 0; i < 5; i++)
                         {
@@ -145,6 +145,7 @@ namespace PrinoNor.Updater
                 Log("Failed to kill process", exc);
             }
 
+            string unzipDirectory = null;
             try
             {
                 if (!isJarveeVersion && IsNet45OrNewer())
@@ -192,7 +193,7 @@ namespace PrinoNor.Updater
                 DeleteTemporaryFiles("./ro");
                 DeleteTemporaryFiles("./tr");
 
-                var unzipDirectory = "_updateFolder_" + Path.GetRandomFileName();
+                unzipDirectory = "_updateFolder_" + Path.GetRandomFileName();
                 unzipDirectory = Path.Combine(Directory.GetParent(Assembly.GetExecutingAssembly().Location).FullName, unzipDirectory);
                 string finalDir = Directory.GetParent(Assembly.GetExecutingAssembly().Location).FullName;
                 Directory.CreateDirectory(unzipDirectory);
@@ -225,6 +226,7 @@ namespace PrinoNor.Updater
                     Log(innerException.Message);
                 }
 
+                DeleteFolder(unzipDirectory);
                 Log("The application will be restarted in 2 seconds.");
                 Thread.Sleep(2000);
 
@@ -310,6 +312,7 @@ namespace PrinoNor.Updater
                     MoveFilesRetry(unzipDirectory, finalDir, counter + 1);
                     return;
                 }
+                throw new IOException("Failed to move the update files into " + finalDir);
             }
         }
 
@@ -359,6 +362,7 @@ namespace PrinoNor.Updater
 
                 memoryStream.Write(buffer, 0, num);
             }
+            webResponse.Close();
             memoryStream.Position = 0L;
             return memoryStream;
         }

@@ -211,8 +211,12 @@ namespace PrinoNor.Updater.Tests
             AddPackage("release", "1.0", "app.txt", "new");
             LayOut(folder, "http://127.0.0.1:" + FreePort());
             File.WriteAllText(Path.Combine(folder, "user.txt"), "kept");
+            // A folder where the package puts a file: each move of that file fails.
+            string blocked = LayOut(Path.Combine(work, "blocked"), url);
+            Directory.CreateDirectory(Path.Combine(blocked, "app.txt", "inside"));
 
             string output = RunUpdater(folder, url);
+            RunUpdater(blocked, url);
 
             string log = Log(folder);
             Assert.Contains("Server error:", log);
@@ -221,6 +225,8 @@ namespace PrinoNor.Updater.Tests
             Assert.False(File.Exists(Path.Combine(folder, "app.txt")));
             Assert.Equal("kept", File.ReadAllText(Path.Combine(folder, "user.txt")));
             AssertClientStarted(folder);
+            Assert.Contains("Server error:Failed to move the update files into " + blocked, Log(blocked));
+            AssertClientStarted(blocked);
         }
     }
 }
