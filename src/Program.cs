@@ -72,7 +72,7 @@ namespace PrinoNor.Updater
         public static string ebProcessName = "PrinoNorNew.Browser.ExternalEx";
         public static string ccProcessName = "PrinoNorNew.ControlCenter";
 
-        private static void AddFaileUploadAttempt()
+        private static void AddFailedUpdateAttempt()
         {
             try
             {
@@ -133,7 +133,7 @@ namespace PrinoNor.Updater
                     {
                         for (int i = 0; i < 5; i++)
                         {
-                            AddFaileUploadAttempt();
+                            AddFailedUpdateAttempt();
                         }
                         StartFacebookClient();
                         return;
@@ -152,12 +152,12 @@ namespace PrinoNor.Updater
                 {
                     try
                     {
-                        string t = File.ReadAllText("PrinoNorNew.exe.config");
+                        string config = File.ReadAllText("PrinoNorNew.exe.config");
 
-                        if (t.Contains("<supportedRuntime version=\"v4.0\" sku=\".NETFramework,Version=v4.0\"/>"))
+                        if (config.Contains("<supportedRuntime version=\"v4.0\" sku=\".NETFramework,Version=v4.0\"/>"))
                         {
-                            t = t.Replace("<supportedRuntime version=\"v4.0\" sku=\".NETFramework,Version=v4.0\"/>", "");
-                            File.WriteAllText("PrinoNorNew.exe.config", t);
+                            config = config.Replace("<supportedRuntime version=\"v4.0\" sku=\".NETFramework,Version=v4.0\"/>", "");
+                            File.WriteAllText("PrinoNorNew.exe.config", config);
                             Log("Updated app.config to .net 4.5");
                         }
                     }
@@ -348,19 +348,19 @@ namespace PrinoNor.Updater
         {
             Stream stream = webResponse.GetResponseStream();
             byte[] buffer = new byte[10240];
-            int num = 0;
+            int bytesRead = 0;
             MemoryStream memoryStream = new MemoryStream();
-            while ((num = stream.Read(buffer, 0, buffer.Length)) != 0)
+            while ((bytesRead = stream.Read(buffer, 0, buffer.Length)) != 0)
             {
                 if (isClientPackage)
                 {
-                    for (int i = 0; i < num; i++)
+                    for (int i = 0; i < bytesRead; i++)
                     {
                         buffer[i] ^= 1;
                     }
                 }
 
-                memoryStream.Write(buffer, 0, num);
+                memoryStream.Write(buffer, 0, bytesRead);
             }
             webResponse.Close();
             memoryStream.Position = 0L;
@@ -398,13 +398,13 @@ namespace PrinoNor.Updater
         {
             bool hasProcesses = false;
 
-            var wgfsProcesses = GetSameSessionProcessByName(processName);
-            if (wgfsProcesses.Any() && firstTime)
+            var mainProcesses = GetSameSessionProcessByName(processName);
+            if (mainProcesses.Any() && firstTime)
             {
                 firstTime = false;
                 Thread.Sleep(20000);
             }
-            foreach (Process p in wgfsProcesses)
+            foreach (Process p in mainProcesses)
             {
                 hasProcesses = true;
                 try
