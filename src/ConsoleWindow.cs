@@ -9,8 +9,8 @@ namespace PrinoNor.Updater
         const int SW_SHOW = 5;
 
         [DllImport("kernel32.dll", SetLastError = true)]
-
         static extern bool AllocConsole();
+
         [DllImport("kernel32.dll")]
         static extern IntPtr GetConsoleWindow();
 

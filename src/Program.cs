@@ -38,7 +38,7 @@ namespace PrinoNor.Updater
 
         #region Mutex
 
-        static System.Threading.Mutex mutexInstance;
+        static Mutex mutexInstance;
 
         #endregion Mutex
 
@@ -76,7 +76,7 @@ namespace PrinoNor.Updater
         {
             try
             {
-                File.WriteAllText(GetFullLocalPath(Program.FailedUpdateFileName + "" + rnd.Next(100000)), "FAILED");
+                File.WriteAllText(GetFullLocalPath(FailedUpdateFileName + rnd.Next(100000)), "FAILED");
             }
             catch (Exception)
             { }
@@ -105,7 +105,7 @@ namespace PrinoNor.Updater
             }
             bool mutexCreated;
 
-            mutexInstance = new System.Threading.Mutex(true, mutexName, out mutexCreated);
+            mutexInstance = new Mutex(true, mutexName, out mutexCreated);
 
             if (!mutexCreated)
             {
@@ -200,9 +200,9 @@ namespace PrinoNor.Updater
 
                 using (MemoryStream clientPackage = GetClientPackage(baseUrl, stageEnabled))
                 {
-                    using (var zip = Ionic.Zip.ZipFile.Read(clientPackage))
+                    using (var zip = ZipFile.Read(clientPackage))
                     {
-                        zip.ExtractExistingFile = Ionic.Zip.ExtractExistingFileAction.OverwriteSilently;
+                        zip.ExtractExistingFile = ExtractExistingFileAction.OverwriteSilently;
                         zip.ExtractAll(unzipDirectory);
                     }
                 }
@@ -363,7 +363,7 @@ namespace PrinoNor.Updater
                 memoryStream.Write(buffer, 0, bytesRead);
             }
             webResponse.Close();
-            memoryStream.Position = 0L;
+            memoryStream.Position = 0;
             return memoryStream;
         }
 
@@ -371,11 +371,8 @@ namespace PrinoNor.Updater
         {
             WebRequest request = WebRequest.Create(webApiBaseUrl + "/api/UpdaterApi/GetLatestFacebookPlannerClientBlobUrl2?stageEnabled=" + stageEnabled + "&hasNet45=" + IsNet45OrNewer());
 
-            MemoryStream memoryStream = (MemoryStream)GetResponseMemoryStream((HttpWebResponse)request.GetResponse());
-            return Encoding.ASCII.GetString(memoryStream.ToArray()).Trim(new char[]
-           {
-           '"'
-           });
+            MemoryStream memoryStream = GetResponseMemoryStream((HttpWebResponse)request.GetResponse());
+            return Encoding.ASCII.GetString(memoryStream.ToArray()).Trim('"');
         }
 
         public static Process[] GetSameSessionProcessByName(string processName)
@@ -384,7 +381,7 @@ namespace PrinoNor.Updater
 
             try
             {
-                int? currentSessionID = Process.GetCurrentProcess().SessionId;
+                int currentSessionID = Process.GetCurrentProcess().SessionId;
                 processes = processes.Where(x => x.SessionId == currentSessionID).ToArray();
             }
             catch (Exception e)
